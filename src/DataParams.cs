@@ -633,16 +633,24 @@ namespace TestTools
                     // else by the element name. Adding a second table with the same name makes
                     // DataTableCollection.Add throw.
                     ds.Tables.Add(new DataTable(name));
+                    // The columns are the template's placeholders: on the root's attributes and in
+                    // the text of its elements.
                     foreach (XmlAttribute attr in node.Attributes)
                     {
-
+                        SetDataColumn(attr, ds.Tables[name]);
+                    }
+                    SetDataColumn(node, ds, name);
+                    // One row per element of ndData that bears the template element's name.
+                    foreach (XmlNode dataNode in ndData.SelectNodes(node.Name))
+                    {
+                        DataRow row = ds.Tables[name].NewRow();
+                        GetXmlValue(node, dataNode, row);
+                        ds.Tables[name].Rows.Add(row);
                     }
                 }
             }
 
-            // The ndData and fileName parameters are not used, and the method returns true
-            // whenever configFile loads.
-            return true;
+            return ExcelOperation.WriteExcel(ds, fileName);
         }
 
         /// <summary>
@@ -1156,8 +1164,55 @@ namespace TestTools
             }
         }
 
-        private static void GetXmlValue(XmlAttribute attr, DataTable table)
+        /// <summary>
+        /// Reads into the row what the data node holds where the template node has placeholders: in
+        /// its attributes, in its text and, matched by name, in its child elements.
+        /// </summary>
+        private static void GetXmlValue(XmlNode templateNode, XmlNode dataNode, DataRow row)
         {
+            if (dataNode == null)
+                return;
+            if (templateNode.Attributes != null)
+            {
+                foreach (XmlAttribute attr in templateNode.Attributes)
+                    GetXmlValue(attr, dataNode, row);
+            }
+            foreach (XmlNode node in templateNode.ChildNodes)
+            {
+                if (node.NodeType == XmlNodeType.Text)
+                {
+                    string strColumn = GetPlaceholderColumn(templateNode.InnerText);
+                    if (strColumn != null && row.Table.Columns.Contains(strColumn))
+                        row[strColumn] = dataNode.InnerText;
+                }
+                else if (node.NodeType == XmlNodeType.Element)
+                {
+                    GetXmlValue(node, dataNode[node.Name], row);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Reads into the row the data node's attribute of the same name as a template attribute
+        /// that holds a placeholder.
+        /// </summary>
+        private static void GetXmlValue(XmlAttribute attr, XmlNode dataNode, DataRow row)
+        {
+            string strColumn = GetPlaceholderColumn(attr.Value);
+            XmlAttribute dataAttribute = dataNode.Attributes == null ? null : dataNode.Attributes[attr.Name];
+            if (strColumn != null && dataAttribute != null && row.Table.Columns.Contains(strColumn))
+                row[strColumn] = dataAttribute.Value;
+        }
+
+        /// <summary>
+        /// The column that a "(Column,Default)" or "(Column)" placeholder names, or null.
+        /// </summary>
+        private static string GetPlaceholderColumn(string text)
+        {
+            Match mat = Regex.Match(text, @"^\((.*),(.*)\)$");
+            if (!mat.Success)
+                mat = Regex.Match(text, @"^\((.*)\)$");
+            return mat.Success ? mat.Groups[1].Value : null;
         }
         #endregion
 

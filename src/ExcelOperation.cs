@@ -64,9 +64,9 @@ namespace TestTools
                         DataTable dtTable = new DataTable(sheet.SheetName);
                         Dictionary<int, string> dictColIndex = new Dictionary<int, string>();
 
-                        // The loop counts physical rows but fetches by index, so a gap in the
-                        // sheet leaves later rows unread and a missing row comes back null.
-                        for (int j = 0; j < sheet.PhysicalNumberOfRows; j++)
+                        // Every row up to the last one is fetched by index; a missing row comes
+                        // back null and is skipped like an empty one.
+                        for (int j = 0; j <= sheet.LastRowNum; j++)
                         {
                             if (j == 0)
                             {
@@ -74,7 +74,7 @@ namespace TestTools
                                 // mapped through dictColIndex by cell column index.
                                 GetDataColumn(sheet.GetRow(j), ref dtTable, ref dictColIndex);
                             }
-                            else
+                            else if (sheet.GetRow(j) != null)
                             {
                                 GetDataRow(sheet.GetRow(j), dictColIndex, ref dtTable);
                             }
@@ -111,7 +111,8 @@ namespace TestTools
                     return true;
                 }
 
-                if (!Directory.Exists(Path.GetDirectoryName(fileName)))
+                // A bare file name has no folder to create.
+                if (Path.GetDirectoryName(fileName) != string.Empty && !Directory.Exists(Path.GetDirectoryName(fileName)))
                 { Directory.CreateDirectory(Path.GetDirectoryName(fileName)); }
 
                 bool isXlsx = true;
@@ -120,12 +121,16 @@ namespace TestTools
                     isXlsx = false;
                 }
 
-                // OpenOrCreate hands an existing file's bytes to the workbook constructor, and an
-                // empty new file is what the constructor must parse; the result is written back
-                // into the same stream.
+                // OpenOrCreate hands a copy of an existing file's bytes to the workbook constructor,
+                // which closes the stream it reads, while an empty or new file gets a new workbook;
+                // the result is written back into the same stream once every table is in the workbook.
                 using (FileStream stream = new FileStream(fileName, FileMode.OpenOrCreate, FileAccess.ReadWrite))
                 {
-                    IWorkbook workBook = isXlsx == false ? new HSSFWorkbook(stream) : (IWorkbook)new XSSFWorkbook(stream);
+                    MemoryStream content = new MemoryStream();
+                    stream.CopyTo(content);
+                    content.Position = 0;
+                    IWorkbook workBook = stream.Length == 0 ? (isXlsx == false ? new HSSFWorkbook() : (IWorkbook)new XSSFWorkbook())
+                        : (isXlsx == false ? new HSSFWorkbook(content) : (IWorkbook)new XSSFWorkbook(content));
 
                     foreach (DataTable dataTable in dataSet.Tables)
                     {
@@ -162,10 +167,11 @@ namespace TestTools
                         }
 
                         stream.Flush();
-                        // The stream is closed inside the per-table loop, so it is already closed
-                        // once the first table is done.
-                        stream.Close();
                     }
+
+                    // The workbook replaces the stream's content from its start.
+                    stream.SetLength(0);
+                    workBook.Write(stream);
 
                     return true;
                 }

@@ -140,6 +140,14 @@ namespace TestTools
                         CheckWords(words, 2, "cancel <taskID>");
                         output.WriteLine(execute.ExecuteCancelTask(words[1]));
                         break;
+                    case "save":
+                        {
+                            CheckWords(words, 4, "save <dataFile> <commandTag> <xlsxFile>");
+                            XmlDocument data = new XmlDocument();
+                            data.Load(words[1]);
+                            output.WriteLine(DataParams.SaveDataToExcel(data.DocumentElement, configPath + configDatas[words[2]].DisplayName + ".xml", words[3]));
+                            break;
+                        }
                     case "close":
                         output.WriteLine(execute.ExecuteCloseProcess());
                         break;

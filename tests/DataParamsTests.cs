@@ -98,6 +98,24 @@ namespace TestTools.Tests
             Assert.Equal("20260101000000000", query.SelectSingleNode("MTTask/TaskIDs/TaskID").InnerText);
         }
 
+        [Fact]
+        public void SaveDataToExcel_SavesExpandedDataAsTheWorkbookItCameFrom()
+        {
+            using (TestFolder folder = new TestFolder())
+            {
+                File.WriteAllText(folder.ConfigPath + "Price.xml",
+                    "<Price Test.TableName=\"Prices\" Code=\"(PLUNo)\"><Value>(Value,0)</Value><Unit><Name>(Unit)</Name></Unit></Price>");
+                TestFolder.WriteWorkbook(folder.DataPath + "Price.xlsx",
+                    ("Prices", new[] { new[] { "PLUNo", "Value", "Unit" }, new[] { "1", "2.5", "kg" }, new[] { "2", "3", "pc" } }));
+                folder.Configs["PRICE"] = new MappingConfig { DisplayName = "Price", CommandText = "Price" };
+                XmlDocument request = Load(DataParams.GenerateStringData(NewTask(0, EControl.Update, "PRICE"), folder.ConfigPath, folder.DataPath, folder.Configs));
+
+                string fileName = folder.Root + "saved.xlsx";
+                Assert.True(DataParams.SaveDataToExcel(request.SelectSingleNode("MTTask/Scales/Scale/Commands/Command/Data"), folder.ConfigPath + "Price.xml", fileName));
+                Assert.Equal(ExcelOperationTests.Cells(ExcelOperation.ReadExcel(folder.DataPath + "Price.xlsx")), ExcelOperationTests.Cells(ExcelOperation.ReadExcel(fileName)));
+            }
+        }
+
         private const string ResultWithRoutesAndScales = "<MTTaskResult><ReturnCode>0</ReturnCode><TaskStatus>{0}</TaskStatus>"
             + "<RouteResults><RouteResult><ScaleResults><ScaleResult><DeviceID>R1</DeviceID><CommandResults>"
             + "<CommandResult><CommandText>Item</CommandText><Control>Update</Control><Succeeded>1</Succeeded><Failed>0</Failed></CommandResult>"

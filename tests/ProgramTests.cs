@@ -119,6 +119,15 @@ namespace TestTools.Tests
         }
 
         [Fact]
+        public void Save_WritesReturnedDataToAWorkbook()
+        {
+            File.WriteAllText(folder.Root + "returned.xml", "<Data><Department><DeptNo>10</DeptNo></Department><Department><DeptNo>20</DeptNo></Department></Data>");
+
+            Assert.Equal(new[] { "True" }, Run("save " + folder.Root + "returned.xml DEPT " + folder.Root + "saved.xlsx"));
+            Assert.Equal(new[] { "Department:DeptNo", "10", "20" }, ExcelOperationTests.Cells(ExcelOperation.ReadExcel(folder.Root + "saved.xlsx")));
+        }
+
+        [Fact]
         public void ABadLineIsAnsweredWithItsMessageAndTheNextStillRuns()
         {
             Assert.Equal(new[] { "Requested value 'Upload' was not found." }, Run("send 0 Upload false true PLU"));

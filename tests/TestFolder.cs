@@ -52,7 +52,7 @@ namespace TestTools.Tests
         };
 
         /// <summary>
-        /// Writes a workbook of text cells, one sheet per table; a null value leaves its cell out.
+        /// Writes a workbook of text cells, one sheet per table; a null row or value is left out.
         /// </summary>
         public static void WriteWorkbook(string fileName, params (string Name, string[][] Rows)[] sheets)
         {
@@ -62,6 +62,10 @@ namespace TestTools.Tests
                 ISheet sheet = workbook.CreateSheet(sheetData.Name);
                 for (int i = 0; i < sheetData.Rows.Length; i++)
                 {
+                    if (sheetData.Rows[i] == null)
+                    {
+                        continue;
+                    }
                     IRow row = sheet.CreateRow(i);
                     for (int j = 0; j < sheetData.Rows[i].Length; j++)
                     {
