@@ -114,6 +114,7 @@ namespace TestTools
                     case "file":
                         {
                             TaskParams taskParams = ReadTaskParams(words, 2, "file <folder> <taskType> <control> <clearData> <synch> <commandTag>...");
+                            // A full path, for the same reason as in Main.
                             string folder = Path.GetFullPath(words[1]);
                             DataParams.GenerateFileData(taskParams, folder, configPath, inputDataPath, configDatas);
                             output.WriteLine("TaskID: " + taskParams.TaskID);
