@@ -1044,8 +1044,11 @@ namespace TestTools
                 else
                 {
                     // Child elements and other non-text nodes are filled recursively from the same
-                    // row.
+                    // row. A nested table element is replaced by its related rows, none or many, so
+                    // the index moves past them to the next sibling.
+                    int childCount = xmlNode.ChildNodes.Count;
                     SetXmlValue(node, table, startIndex);
+                    i += xmlNode.ChildNodes.Count - childCount;
                 }
             }
         }

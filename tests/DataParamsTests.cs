@@ -37,10 +37,11 @@ namespace TestTools.Tests
                     Assert.Equal("Update", device.SelectSingleNode("Commands/Command/Control").InnerText);
                 }
                 XmlNode item = request.SelectSingleNode("MTTask/Scales/Scale/Commands/Command[CommandText='Item']/Data");
-                // One Item per row; an empty Name falls back to its default; each Item keeps only its own barcodes.
+                // One Item per row; an empty Name falls back to its default; each Item keeps only its own barcodes,
+                // and the Name after an Item's Barcodes is filled when the Item has none.
                 Assert.Equal(new[] { "Apple", "NoName" }, item.SelectNodes("Item/Name").Cast<XmlNode>().Select(n => n.InnerText));
                 Assert.Equal(new[] { "111", "112" }, item.SelectNodes("Item[PLUNo='1']/Barcodes/Code").Cast<XmlNode>().Select(n => n.InnerText));
-                Assert.Equal(new[] { "221" }, item.SelectNodes("Item[PLUNo='2']/Barcodes/Code").Cast<XmlNode>().Select(n => n.InnerText));
+                Assert.Null(item.SelectSingleNode("Item[PLUNo='2']/Barcodes"));
                 Assert.Null(request.SelectSingleNode("//@Test.TableName"));
                 Assert.Equal("10", request.SelectSingleNode("MTTask/Routes/Route/Commands/Command[CommandText='Department']/Data/Department/DeptNo").InnerText);
                 // T1. children feed AdditionalConfig, with the default for an empty cell.

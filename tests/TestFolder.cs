@@ -25,14 +25,14 @@ namespace TestTools.Tests
             File.WriteAllText(ConfigPath + "RouteList.xml", "<?xml version=\"1.0\"?><Route><DeviceID>(RouteNo)</DeviceID></Route>");
             File.WriteAllText(ConfigPath + "ScaleList.xml",
                 "<Scale Test.TableName=\"Scales\"><DeviceID>(ScaleNo)</DeviceID><T1.Port>(Port,3001)</T1.Port></Scale>");
-            File.WriteAllText(ConfigPath + "PLU.xml", "<Item><PLUNo>(PLUNo)</PLUNo><Name>(Name,NoName)</Name>"
-                + "<Barcodes Test.TableName=\"Barcode\" Test.RelatedIndex=\"Item.PLUNo--PLUNo\"><Code>(Code)</Code></Barcodes></Item>");
+            File.WriteAllText(ConfigPath + "PLU.xml", "<Item><PLUNo>(PLUNo)</PLUNo>"
+                + "<Barcodes Test.TableName=\"Barcode\" Test.RelatedIndex=\"Item.PLUNo--PLUNo\"><Code>(Code)</Code></Barcodes><Name>(Name,NoName)</Name></Item>");
             File.WriteAllText(ConfigPath + "Department.xml", "<Department><DeptNo>(DeptNo)</DeptNo></Department>");
             WriteWorkbook(DataPath + "RouteList.xlsx", ("Route", new[] { new[] { "RouteNo" }, new[] { "R1" } }));
             WriteWorkbook(DataPath + "ScaleList.xlsx", ("Scales", new[] { new[] { "ScaleNo", "Port" }, new[] { "1", "9000" }, new[] { "2", null } }));
             WriteWorkbook(DataPath + "PLU.xlsx",
                 ("Item", new[] { new[] { "PLUNo", "Name" }, new[] { "1", "Apple" }, new[] { "2", null } }),
-                ("Barcode", new[] { new[] { "PLUNo", "Code" }, new[] { "1", "111" }, new[] { "2", "221" }, new[] { "1", "112" } }));
+                ("Barcode", new[] { new[] { "PLUNo", "Code" }, new[] { "1", "111" }, new[] { "3", "331" }, new[] { "1", "112" } }));
             WriteWorkbook(DataPath + "Department.xlsx", ("Department", new[] { new[] { "DeptNo" }, new[] { "10" } }));
         }
 
