@@ -63,12 +63,12 @@ namespace TestTools
 
                     XmlDocument dxXmlTemp = new XmlDocument();
                     dxXmlTemp.Load(configPath + configDatas[commandTag].DisplayName + ".xml");
-                    // Every top-level node of the template other than the XML declaration is
-                    // expanded once per matching spreadsheet row. The declaration is skipped
-                    // because SetXmlValue would treat it as a table template.
+                    // Every top-level element of the template is expanded once per matching
+                    // spreadsheet row. The declaration and any comment are skipped because
+                    // SetXmlValue would treat them as a table template.
                     for (int i = 0; i < dxXmlTemp.ChildNodes.Count; i++)
                     {
-                        if (dxXmlTemp.ChildNodes[i].NodeType != XmlNodeType.XmlDeclaration)
+                        if (dxXmlTemp.ChildNodes[i].NodeType == XmlNodeType.Element)
                         {
                             XmlDocument doc = SetXmlValue(dxXmlTemp.ChildNodes[i], dsExcelData);
                             // SetXmlValue always returns a document with a Data root. An empty
@@ -100,7 +100,7 @@ namespace TestTools
             dxRouteXmlTemp.Load(configPath + Properties.Resources.RouteList + ".xml");
             for (int i = 0; i < dxRouteXmlTemp.ChildNodes.Count; i++)
             {
-                if (dxRouteXmlTemp.ChildNodes[i].NodeType != XmlNodeType.XmlDeclaration)
+                if (dxRouteXmlTemp.ChildNodes[i].NodeType == XmlNodeType.Element)
                 {
                     XmlDocument doc = SetXmlValue(dxRouteXmlTemp.ChildNodes[i], dsRouteExcelData);
                     XmlNode node = doc.SelectSingleNode("Data");
@@ -191,7 +191,7 @@ namespace TestTools
             dxScaleXmlTemp.Load(configPath + Properties.Resources.ScaleList + ".xml");
             for (int i = 0; i < dxScaleXmlTemp.ChildNodes.Count; i++)
             {
-                if (dxScaleXmlTemp.ChildNodes[i].NodeType != XmlNodeType.XmlDeclaration)
+                if (dxScaleXmlTemp.ChildNodes[i].NodeType == XmlNodeType.Element)
                 {
                     XmlDocument doc = SetXmlValue(dxScaleXmlTemp.ChildNodes[i], dsScaleExcelData);
                     XmlNode node = doc.SelectSingleNode("Data");
@@ -310,7 +310,7 @@ namespace TestTools
                     dxXmlTemp.Load(configPath + configDatas[commandTag].DisplayName + ".xml");
                     for (int i = 0; i < dxXmlTemp.ChildNodes.Count; i++)
                     {
-                        if (dxXmlTemp.ChildNodes[i].NodeType != XmlNodeType.XmlDeclaration)
+                        if (dxXmlTemp.ChildNodes[i].NodeType == XmlNodeType.Element)
                         {
                             XmlDocument doc = SetXmlValue(dxXmlTemp.ChildNodes[i], dsExcelData);
                             XmlNode node = doc.SelectSingleNode("Data");
@@ -336,7 +336,7 @@ namespace TestTools
             dxRouteXmlTemp.Load(configPath + Properties.Resources.RouteList + ".xml");
             for (int i = 0; i < dxRouteXmlTemp.ChildNodes.Count; i++)
             {
-                if (dxRouteXmlTemp.ChildNodes[i].NodeType != XmlNodeType.XmlDeclaration)
+                if (dxRouteXmlTemp.ChildNodes[i].NodeType == XmlNodeType.Element)
                 {
                     XmlDocument doc = SetXmlValue(dxRouteXmlTemp.ChildNodes[i], dsRouteExcelData);
                     XmlNode node = doc.SelectSingleNode("Data");
@@ -364,7 +364,7 @@ namespace TestTools
             dxScaleXmlTemp.Load(configPath + Properties.Resources.ScaleList + ".xml");
             for (int i = 0; i < dxScaleXmlTemp.ChildNodes.Count; i++)
             {
-                if (dxScaleXmlTemp.ChildNodes[i].NodeType != XmlNodeType.XmlDeclaration)
+                if (dxScaleXmlTemp.ChildNodes[i].NodeType == XmlNodeType.Element)
                 {
                     XmlDocument doc = SetXmlValue(dxScaleXmlTemp.ChildNodes[i], dsScaleExcelData);
                     XmlNode node = doc.SelectSingleNode("Data");
@@ -618,7 +618,7 @@ namespace TestTools
             DataSet ds = new DataSet();
             foreach (XmlNode node in doc.ChildNodes)
             {
-                if (node.NodeType != XmlNodeType.XmlDeclaration)
+                if (node.NodeType == XmlNodeType.Element)
                 {
                     string name = node.Name;
                     foreach (XmlAttribute attr in node.Attributes)
@@ -629,7 +629,7 @@ namespace TestTools
                             break;
                         }
                     }
-                    // A table is added per top-level template node, named by Test.TableName or
+                    // A table is added per top-level template element, named by Test.TableName or
                     // else by the element name. Adding a second table with the same name makes
                     // DataTableCollection.Add throw.
                     ds.Tables.Add(new DataTable(name));

@@ -104,8 +104,9 @@ namespace TestTools.Tests
         {
             using (TestFolder folder = new TestFolder())
             {
-                File.WriteAllText(folder.ConfigPath + "Price.xml",
-                    "<Price Test.TableName=\"Prices\" Code=\"(PLUNo)\"><Value>(Value,0)</Value><Unit><Name>(Unit)</Name></Unit></Price>");
+                // A comment beside the template's root is no table.
+                File.WriteAllText(folder.ConfigPath + "Price.xml", "<!-- one price a row -->"
+                    + "<Price Test.TableName=\"Prices\" Code=\"(PLUNo)\"><Value>(Value,0)</Value><Unit><Name>(Unit)</Name></Unit></Price>");
                 TestFolder.WriteWorkbook(folder.DataPath + "Price.xlsx",
                     ("Prices", new[] { new[] { "PLUNo", "Value", "Unit" }, new[] { "1", "2.5", "kg" }, new[] { "2", "3", "pc" } }));
                 folder.Configs["PRICE"] = new MappingConfig { DisplayName = "Price", CommandText = "Price" };
