@@ -132,7 +132,7 @@ namespace TestTools.Execute
         {
             // If the XML has no MTTask/TaskType element, the type defaults to "0" and the input
             // runs as an ordinary task. The tasktype argument is never read.
-            string strTastType = "0";
+            string strTaskType = "0";
             // 获取 taskType
             XmlDocument doc = new XmlDocument();
             // Malformed XML throws here, before the try blocks below, so this overload can raise
@@ -140,20 +140,19 @@ namespace TestTools.Execute
             doc.LoadXml(strInput);
             if (doc.SelectSingleNode("MTTask") != null && doc.SelectSingleNode("MTTask").SelectSingleNode("TaskType") != null)
             {
-                strTastType = doc.SelectSingleNode("MTTask").SelectSingleNode("TaskType").InnerText;
+                strTaskType = doc.SelectSingleNode("MTTask").SelectSingleNode("TaskType").InnerText;
             }
             string result_str = "";
             // 是否修改参数
-            if (strTastType == "99")
+            if (strTaskType == "99")
             {
                 string taskId = string.Empty;
                 try
                 {
-                    DateTime now = DateTime.Now;
                     // Builds a 17-digit ID from the local time down to milliseconds, e.g.
                     // 2024-03-05 14:07:09.123 becomes "20240305140709123". Two calls within the
                     // same millisecond get the same ID.
-                    taskId = now.ToString("yyyyMMddHHmmssfff");
+                    taskId = DateTime.Now.ToString("yyyyMMddHHmmssfff");
                     doc = new XmlDocument();
                     doc.LoadXml(strInput);
                     // The new ID is written only if MTTask/TaskID already exists. The element is
