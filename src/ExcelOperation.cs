@@ -138,7 +138,7 @@ namespace TestTools
                         Dictionary<int, string> dictColIndex = new Dictionary<int, string>();
                         // Row 0 holds the column names and data rows start at 1, matching how
                         // ReadExcel takes its header.
-                        IRow headRow = sheet.CreateRow((int)0);
+                        IRow headRow = sheet.CreateRow(0);
 
                         for (int i = 0; i < dataTable.Columns.Count; i++)
                         {
@@ -154,7 +154,7 @@ namespace TestTools
                             if (i % 500 == 0)
                             { stream.Flush(); }
 
-                            IRow row = sheet.CreateRow((int)i + 1);
+                            IRow row = sheet.CreateRow(i + 1);
 
                             for (int j = 0; j < dataTable.Columns.Count; j++)
                             {
