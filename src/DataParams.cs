@@ -294,7 +294,7 @@ namespace TestTools
             XmlDocument deviceXmlDocument = new XmlDocument();
             // Routes and scales share the Devices root in this file form, unlike the string form,
             // which keeps them under separate Routes and Scales elements.
-            XmlElement xmlElement2 = deviceXmlDocument.AppendNode("Devices");
+            XmlElement xmlDevicesElement = deviceXmlDocument.AppendNode("Devices");
             Dictionary<string, string> dicTempDatas = new Dictionary<string, string>();
             //构建最终资料
             foreach (string commandTag in taskParams.CommandList)
@@ -347,7 +347,7 @@ namespace TestTools
                             // Each route gets a GUID-named DataFile entry before it is imported.
                             // Its command list is later written to the file named there.
                             node.ChildNodes[j].AppendNode("DataFile", Guid.NewGuid().ToString() + ".xml");
-                            xmlElement2.AppendChild(deviceXmlDocument.ImportNode(node.ChildNodes[j], true));
+                            xmlDevicesElement.AppendChild(deviceXmlDocument.ImportNode(node.ChildNodes[j], true));
                         }
                     }
                 }
@@ -375,7 +375,7 @@ namespace TestTools
                             // Scales get their own GUID DataFile entry, just as routes do, so
                             // every device in DeviceList.xml names a separate commands file.
                             node.ChildNodes[j].AppendNode("DataFile", Guid.NewGuid().ToString() + ".xml");
-                            xmlElement2.AppendChild(deviceXmlDocument.ImportNode(node.ChildNodes[j], true));
+                            xmlDevicesElement.AppendChild(deviceXmlDocument.ImportNode(node.ChildNodes[j], true));
                         }
                     }
                 }
@@ -383,10 +383,10 @@ namespace TestTools
             // This single loop covers both routes and scales, because both sit as children of
             // Devices. Each device's commands go to a separate XmlDocument rather than under the
             // device node.
-            for (int i = 0; i < xmlElement2.ChildNodes.Count; i++)
+            for (int i = 0; i < xmlDevicesElement.ChildNodes.Count; i++)
             {
-                XmlNode xmlScaleNode = xmlElement2.ChildNodes[i];
-                if (xmlScaleNode.NodeType == XmlNodeType.Element)
+                XmlNode xmlDeviceNode = xmlDevicesElement.ChildNodes[i];
+                if (xmlDeviceNode.NodeType == XmlNodeType.Element)
                 {
                     XmlDocument commandDocument = new XmlDocument();
                     XmlNode commandsNode = commandDocument.AppendNode("Commands");
@@ -402,7 +402,7 @@ namespace TestTools
                         //处理额外参数
 
                         string strAdditional = "";
-                        foreach (XmlNode node in xmlScaleNode.ChildNodes)
+                        foreach (XmlNode node in xmlDeviceNode.ChildNodes)
                         {
                             if (node.Name.Contains("T1."))
                                 strAdditional += "," + node.Name.Replace("T1.", "") + ":" + node.InnerText;
@@ -414,7 +414,7 @@ namespace TestTools
                             // already been saved at this point, so these additions never reach
                             // that file.
                             xmlElement.AppendNode("AdditionalConfig", strAdditional);
-                            xmlScaleNode.AppendNode("AdditionalConfig", strAdditional);
+                            xmlDeviceNode.AppendNode("AdditionalConfig", strAdditional);
                             xmlCommand.AppendNode("AdditionalConfig", strAdditional);
                         }
                         if (dicTempDatas.ContainsKey(mc.CommandText))
@@ -502,7 +502,7 @@ namespace TestTools
                     }
                     // The device's commands file is written even when none of its commands carries
                     // data, so every device always has a commands file.
-                    fileStream = new FileStream(input + "\\" + xmlScaleNode.SelectSingleNode("DataFile").InnerText, FileMode.OpenOrCreate);
+                    fileStream = new FileStream(input + "\\" + xmlDeviceNode.SelectSingleNode("DataFile").InnerText, FileMode.OpenOrCreate);
                     using (StreamWriter sw2 = new StreamWriter(fileStream, Encoding.UTF8))
                     {
                         commandDocument.Save(sw2);
@@ -510,7 +510,7 @@ namespace TestTools
                         sw2.Close();
                     }
                     fileStream.Close();
-                    while (!File.Exists(input + "\\" + xmlScaleNode.SelectSingleNode("DataFile").InnerText))
+                    while (!File.Exists(input + "\\" + xmlDeviceNode.SelectSingleNode("DataFile").InnerText))
                     {
                         System.Threading.Thread.Sleep(1);
                     }
@@ -849,11 +849,11 @@ namespace TestTools
             //Append a root element to xmldocument
             XmlElement xmlRoot = doc.AppendNode("Data");
             string strTableName = xmlNode.Name;
-            foreach (XmlAttribute node in xmlNode.Attributes)
+            foreach (XmlAttribute attr in xmlNode.Attributes)
             {
-                if (node.Name == "Test.TableName")
+                if (attr.Name == "Test.TableName")
                 {
-                    strTableName = node.Value;
+                    strTableName = attr.Value;
                     break;
                 }
             }
@@ -884,18 +884,18 @@ namespace TestTools
             XmlElement xmlRoot = doc.AppendNode("Data");
             string strTableName = xmlNode.Name;
             string strRelatedKey = string.Empty;
-            foreach (XmlAttribute node in xmlNode.Attributes)
+            foreach (XmlAttribute attr in xmlNode.Attributes)
             {
-                if (node.Name == "Test.TableName")
+                if (attr.Name == "Test.TableName")
                 {
-                    strTableName = node.Value;
+                    strTableName = attr.Value;
                 }
                 // Test.RelatedIndex has the form "Parent.Column--ChildColumn". For example,
                 // "Route.RouteID--RouteID" keeps only child rows whose RouteID equals RouteID in
                 // row relatedIndex of table Route.
-                if (node.Name == "Test.RelatedIndex")
+                if (attr.Name == "Test.RelatedIndex")
                 {
-                    strRelatedKey = node.Value;
+                    strRelatedKey = attr.Value;
                 }
             }
             if (!dataSet.Tables.Contains(strTableName))
@@ -925,13 +925,13 @@ namespace TestTools
                 if (dataSet.Tables.Contains(strRelatedTableName) && dataSet.Tables[strRelatedTableName].Columns.Contains(strRelatedColumn)
                     && tableData.Columns.Contains(strTableColumn))
                 {
-                    string strValue1 = dataSet.Tables[strRelatedTableName].Rows[relatedIndex][strRelatedColumn] == null ?
+                    string strRelatedValue = dataSet.Tables[strRelatedTableName].Rows[relatedIndex][strRelatedColumn] == null ?
                                                 string.Empty : dataSet.Tables[strRelatedTableName].Rows[relatedIndex][strRelatedColumn].ToString();
-                    string strValue2 = tableData.Rows[j][strTableColumn] == null ? string.Empty : 
+                    string strTableValue = tableData.Rows[j][strTableColumn] == null ? string.Empty : 
                         tableData.Rows[j][strTableColumn].ToString();
                     // Values are compared as strings, so 1 and 1.0 from different cells do not
                     // match.
-                    if (strValue1 != strValue2)
+                    if (strRelatedValue != strTableValue)
                         continue;
                 }
 
